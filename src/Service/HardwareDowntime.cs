@@ -257,6 +257,17 @@ namespace RalleLor.TMS.CRIMS.Service
 
         private static void SaveOrUpdate(int laneId, int hardwardId, string hardwareName, bool isDown, bool isInput = false)
         {
+            Dictionary<string, string> prams = new Dictionary<string, string>()
+            {
+                { "pProjectId", projectId.ToString() },
+                { "pPlazaId", plazaId.ToString() },
+                { "pLaneId", laneId.ToString() },
+                { "pHardwareId", hardwardId.ToString() },
+                { "pIsDown", isDown ? "1" : "0" }
+            };
+            BL.ExecuteProcedure(prams, "usp_SLAHardwareDowntime_Save");
+
+            Common.WriteLog($"Lane {laneId} -> {hardwareName} ({hardwardId}) is " + (isDown ? "down" : "up"), -1);
         }
 
         #region VerifyOutputHardwareDown

@@ -27,6 +27,14 @@ namespace RalleLor.TMS.CRIMS.Service
 
             ConfigHelper.Config.ServerConString = configuration.GetSection("Connection").Value;
             ConfigHelper.Config.ServerConString = String.Format(ConfigHelper.Config.ServerConString, "<db-user>", "<db-password>");
+            ConfigHelper.Config.ServerDbType = Enum.Parse<ConfigHelper.DbConnectionType>(configuration.GetSection("ServerDbType").Value);
+            ConfigHelper.Config.Drive = configuration.GetSection("Drive").Value;
+            ConfigHelper.Config.Seperator = System.IO.Path.DirectorySeparatorChar.ToString();
+
+            if (ConfigHelper.Config.ActivateDowntimeMonitor)
+            {
+                HardwareDowntime.StartSLA();
+            }
 
             CreateHostBuilder(args).Build().Run();
         }

@@ -521,6 +521,7 @@ namespace RalleLor.TMS.CRIMS.Service.Hubs
             {
                 Client crims = new Client();
                 clientList.TryGetValue(k.Value.Name, out crims);
+                Clients.Client(crims.ID).CrimsReconnect(connectionId);
             }
         }
 

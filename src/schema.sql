@@ -1,6 +1,6 @@
 -- CRIMS server database (MariaDB/MySQL): load as root with  mysql < src/schema.sql
 CREATE DATABASE IF NOT EXISTS crims;
--- The user and password that Program.Main fills into the Connection setting
+-- The user and password of appsettings.json (DbUser, DbPassword), which Program.Main fills into Connection
 CREATE USER IF NOT EXISTS '<db-user>'@'localhost' IDENTIFIED BY '<db-password>';
 GRANT ALL PRIVILEGES ON crims.* TO '<db-user>'@'localhost';
 USE crims;

@@ -31,12 +31,12 @@ namespace RalleLor.TMS.CRIMS.Service.Tests
             settings["CheckHardwareDowntime"] = "200";
             File.WriteAllText(file, settings.ToJsonString());
 
-            // The plaza marks hardware down at once; lane 901 sends its status, lane 902 sends nothing
-            using (var con = new MySqlConnection(string.Format(settings["Connection"].ToString(), "<db-user>", "<db-password>")))
+            // The plaza marks hardware down at once and has no WIM; lane 901 sends its status, lane 902 sends nothing at first
+            using (var con = new MySqlConnection(string.Format(settings["Connection"].ToString(), settings["DbUser"], settings["DbPassword"])))
             {
                 con.Open();
                 new MySqlCommand("DELETE FROM Plaza; INSERT INTO Plaza VALUES (1, 1, 0); INSERT IGNORE INTO TollLane VALUES (901), (902);"
-                    + " DELETE FROM SLAHardwareDowntime WHERE TollLaneID IN (901, 902);", con).ExecuteNonQuery();
+                    + " DELETE FROM SLAHardwareDowntime WHERE TollLaneID IN (901, 902); DELETE FROM SLAHardware WHERE SLAHardwareID = 25;", con).ExecuteNonQuery();
             }
 
             Environment.CurrentDirectory = Directory.CreateTempSubdirectory("crims-tests-").FullName;

@@ -197,7 +197,7 @@ namespace RalleLor.TMS.CRIMS.Service.Helper
             }
             catch (Exception ex)
             {
-
+                RalleLor.TMS.CRIMS.Service.Helper.Common.WriteErrorLog("ExecuteSp", "ExecuteSp. Error=" + ex.ToString(), false, "1");
             }
             return dt;
         }

@@ -15,6 +15,10 @@ namespace RalleLor.TMS.CRIMS.Service.Logic
 
             switch (ConfigHelper.Config.ServerDbType)
             {
+                case ConfigHelper.DbConnectionType.SqlServer:
+                    dt = SqlHelperDAL.GetDataTableByQuery(query, type);
+                    break;
+
                 case ConfigHelper.DbConnectionType.MySql:
                     dt = MySqlHelperDAL.GetDataTableByQuery(query, type);
                     break;

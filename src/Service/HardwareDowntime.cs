@@ -65,9 +65,9 @@ namespace RalleLor.TMS.CRIMS.Service
         {
             while (true)
             {
-                try
+                foreach (var item in objHardwareList)
                 {
-                    foreach (var item in objHardwareList)
+                    try
                     {
                         var laneData = objHardwareStatusFromLanes.Where(x => x.LaneId.Equals(item.LaneId)).FirstOrDefault();
 
@@ -153,9 +153,10 @@ namespace RalleLor.TMS.CRIMS.Service
                             }
                         }
                     }
-                }
-                catch
-                {
+                    catch (Exception ex)
+                    {
+                        Common.WriteLog("Failed in MonitoringDowntime() for lane " + item.LaneId + ". Error: " + ex.Message);
+                    }
                 }
                 System.Threading.Thread.Sleep(checkHardwareDowntime);
             }

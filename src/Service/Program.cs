@@ -26,7 +26,7 @@ namespace RalleLor.TMS.CRIMS.Service
             ConfigHelper.Config.ActivateDowntimeMonitor = configuration.GetSection("ActivateDowntimeMonitor").Value == "1" ? true : false;
 
             ConfigHelper.Config.ServerConString = configuration.GetSection("Connection").Value;
-            ConfigHelper.Config.ServerConString = String.Format(ConfigHelper.Config.ServerConString, "<db-user>", "<db-password>");
+            ConfigHelper.Config.ServerConString = String.Format(ConfigHelper.Config.ServerConString, configuration.GetSection("DbUser").Value, configuration.GetSection("DbPassword").Value);
             ConfigHelper.Config.ServerDbType = Enum.Parse<ConfigHelper.DbConnectionType>(configuration.GetSection("ServerDbType").Value);
             ConfigHelper.Config.Drive = configuration.GetSection("Drive").Value;
             ConfigHelper.Config.Seperator = System.IO.Path.DirectorySeparatorChar.ToString();

@@ -326,6 +326,11 @@ namespace RalleLor.TMS.CRIMS.Service.Hubs
                                 Clients.Client(crims.ID).UnicastTextMessage(client.Name, eventData, notifyType);
                             }
 
+                            if (notifyType.Equals(ApplicationConst.NotificationType.LaneMontitoring) && ActivateDowntimeMonitor)
+                            {
+                                AddToDowntimeQueue(eventData);
+                            }
+
                             List<KeyValuePair<string, Client>> toCrims;
                             toCrims = clientList.ToList().Where(c => c.Value.Type == ApplicationConst.ClientType.LaneMonitoring).ToList();
                             foreach (KeyValuePair<string, Client> k in toCrims)
@@ -366,11 +371,6 @@ namespace RalleLor.TMS.CRIMS.Service.Hubs
                                     Clients.Client(crim.ID).UnicastTextMessage(client.Name, eventData, notifyType);
                                 }
 
-
-                                if (notifyType.Equals(ApplicationConst.NotificationType.LaneMontitoring) && ActivateDowntimeMonitor)
-                                {
-                                    AddToDowntimeQueue(eventData);
-                                }
 
                                 if (notifyType.Equals(ApplicationConst.NotificationType.CRIMSInitialRequest) ||
                                     notifyType.Equals(ApplicationConst.NotificationType.ManualBooking)

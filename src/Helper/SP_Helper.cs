@@ -36,7 +36,7 @@ namespace RalleLor.TMS.CRIMS.Service.Helper
                             foreach (Parameter e in spParam)
                             {
                                 MySqlDbType t = MySqlDbType.String;
-                                switch (e.DbType.ToString().Trim())
+                                switch (e.DbType.Trim())
                                 {
                                     case "int16":
                                         t = MySqlDbType.Int16;

@@ -157,7 +157,7 @@ namespace RalleLor.TMS.CRIMS.Service.Helper
                             foreach (Helper.Parameter e in spParam)
                             {
                                 MySqlDbType t = MySqlDbType.String;
-                                switch (e.DbType.ToString().Trim())
+                                switch (e.DbType.Trim())
                                 {
                                     case "int16":
                                         t = MySqlDbType.Int16;

@@ -23,7 +23,7 @@ namespace RalleLor.TMS.CRIMS.Service
             ConfigHelper.Config.Port = configuration.GetSection("Port").Value;
             ConfigHelper.Config.LogPath = configuration.GetSection("LogPath").Value;
             ConfigHelper.Config.CheckHardwareDowntime = Convert.ToInt32(configuration.GetSection("CheckHardwareDowntime").Value);
-            ConfigHelper.Config.ActivateDowntimeMonitor = configuration.GetSection("ActivateDowntimeMonitor").Value == "1" ? true : false;
+            ConfigHelper.Config.ActivateDowntimeMonitor = configuration.GetSection("ActivateDowntimeMonitor").Value == "1";
 
             ConfigHelper.Config.ServerConString = configuration.GetSection("Connection").Value;
             ConfigHelper.Config.ServerConString = String.Format(ConfigHelper.Config.ServerConString, configuration.GetSection("DbUser").Value, configuration.GetSection("DbPassword").Value);

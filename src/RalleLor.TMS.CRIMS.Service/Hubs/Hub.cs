@@ -82,7 +82,7 @@ namespace RalleLor.TMS.CRIMS.Service.Hubs
                 }
             }
 
-            Clients.Caller.CrimsReconnect(Context.ConnectionId.ToString());
+            Clients.Caller.CrimsReconnect(Context.ConnectionId);
             return base.OnConnectedAsync();
         }
 
@@ -127,7 +127,7 @@ namespace RalleLor.TMS.CRIMS.Service.Hubs
             }
             if (clientType == ApplicationConst.ClientType.Pos && client == "lane")
             {
-                return new List<Client>(clientList.Values.Where(x => x.Type == (ApplicationConst.ClientType.Pos)));
+                return new List<Client>(clientList.Values.Where(x => x.Type == ApplicationConst.ClientType.Pos));
             }
 
 
@@ -139,7 +139,7 @@ namespace RalleLor.TMS.CRIMS.Service.Hubs
             if (!clientList.ContainsKey(client))
             {
 
-                List<Client> testList = new List<Client>(clientList.Values.Where(x => x.Type == (ApplicationConst.ClientType.Pos)));
+                List<Client> testList = new List<Client>(clientList.Values.Where(x => x.Type == ApplicationConst.ClientType.Pos));
 
                 Client newClient = new Client() { Name = client, ID = Context.ConnectionId, Type = clientType };
                 bool add = clientList.TryAdd(client, newClient);
@@ -397,7 +397,7 @@ namespace RalleLor.TMS.CRIMS.Service.Hubs
                         case ApplicationConst.NotificationType.Emit_To_Lane:
 
                             Client laneResponseClient = new Client();
-                            string destLane = eventData.Split('/')[1].ToString();
+                            string destLane = eventData.Split('/')[1];
                             clientList.TryGetValue("lane-" + destLane, out laneResponseClient);
                             if (laneResponseClient != null)
                             {

@@ -1,7 +1,6 @@
 using RalleLor.TMS.CRIMS.Service.Helper;
 using RalleLor.TMS.CRIMS.Service.Logic;
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
@@ -172,8 +171,6 @@ namespace RalleLor.TMS.CRIMS.Service
 
             try
             {
-                Hashtable h = new Hashtable();
-
                 DataSet ds = SqlHelperDAL.ExecuteSp("usp_SLAHardwareDetails_Get", null);
 
                 if (ds != null && ds.Tables.Count > 2)

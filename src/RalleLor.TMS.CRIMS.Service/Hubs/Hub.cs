@@ -54,8 +54,7 @@ namespace RalleLor.TMS.CRIMS.Service.Hubs
                 }
 
                 Common.WriteLog("<> " + ChkUserName + " disconnected [" + clientList.Count + "]");
-                Client removeClient = new Client();
-                clientList.TryRemove(ChkUserName, out removeClient);
+                clientList.TryRemove(ChkUserName, out _);
                 //Check CRIMS Host User
                 CheckCrimsHostUser();
             }
@@ -153,8 +152,7 @@ namespace RalleLor.TMS.CRIMS.Service.Hubs
                 List<KeyValuePair<string, Client>> lanes = clientList.ToList().Where(c => c.Value.Type == ApplicationConst.ClientType.Pos && c.Value.Name == client).ToList();
                 foreach (KeyValuePair<string, Client> k in lanes)
                 {
-                    Client lane = new Client();
-                    clientList.TryGetValue(k.Value.Name, out lane);
+                    clientList.TryGetValue(k.Value.Name, out Client lane);
                     Clients.Client(lane.ID).MapAllLaneToCrims(clientList.Values);
                 }
 
@@ -197,9 +195,7 @@ namespace RalleLor.TMS.CRIMS.Service.Hubs
                     }
 
 
-                    Client removeClient = new Client();
-
-                    clientList.TryRemove(name, out removeClient);
+                    clientList.TryRemove(name, out _);
                     Clients.Others.ParticipantLogout(name);
                 }
                 else
@@ -218,9 +214,7 @@ namespace RalleLor.TMS.CRIMS.Service.Hubs
                             //Send crimsDown event to all connected Lanes
                             NotifyCRIMSStatusToLanes("0/" + name);
                         }
-                        Client removeClient = new Client();
-
-                        clientList.TryRemove(name, out removeClient);
+                        clientList.TryRemove(name, out _);
                         Clients.Others.ParticipantLogout(name);
                     }
                 }
@@ -250,9 +244,7 @@ namespace RalleLor.TMS.CRIMS.Service.Hubs
                     }
 
 
-                    Client removeClient = new Client();
-
-                    clientList.TryRemove(name, out removeClient);
+                    clientList.TryRemove(name, out _);
                     Clients.Others.ParticipantLogout(name);
                     Common.WriteLog("-- " + name + " unregistered [" + clientList.Count + "]");
                 }
@@ -270,8 +262,7 @@ namespace RalleLor.TMS.CRIMS.Service.Hubs
             List<KeyValuePair<string, Client>> clients = clientList.ToList().Where(c => c.Value.Type == ApplicationConst.ClientType.Pos).ToList();
             foreach (KeyValuePair<string, Client> k in clients)
             {
-                Client crims = new Client();
-                clientList.TryGetValue(k.Value.Name, out crims);
+                clientList.TryGetValue(k.Value.Name, out Client crims);
                 //Notify crims app
                 Clients.Client(crims.ID).StopAllCrimsPanicAlarm(crims.Name);
             }
@@ -285,8 +276,7 @@ namespace RalleLor.TMS.CRIMS.Service.Hubs
                 try
                 {
 
-                    Client client = new Client();
-                    clientList.TryGetValue(k.Value.Name, out client);
+                    clientList.TryGetValue(k.Value.Name, out Client client);
                     //Notify crims app
                     Clients.Client(client.ID).UnicastTextMessage(ApplicationConst.CrimsUserPlaceholder, isUp
                         , ApplicationConst.NotificationType.CrimsStatus);
@@ -321,8 +311,7 @@ namespace RalleLor.TMS.CRIMS.Service.Hubs
                             toTheCrimsLaneData = clientList.ToList().Where(c => c.Value.Type == ApplicationConst.ClientType.Pos).ToList();
                             foreach (KeyValuePair<string, Client> k in toTheCrimsLaneData)
                             {
-                                Client crims = new Client();
-                                clientList.TryGetValue(k.Value.Name, out crims);
+                                clientList.TryGetValue(k.Value.Name, out Client crims);
                                 Clients.Client(crims.ID).UnicastTextMessage(client.Name, eventData, notifyType);
                             }
 
@@ -338,8 +327,7 @@ namespace RalleLor.TMS.CRIMS.Service.Hubs
                                 string[] laneMontorData = eventData.Split('/');
                                laneMontoringMessage = (laneMontorData[0] + "/" + laneMontorData[31] + "/" + laneMontorData[14] + "/" + laneMontorData[64]).Replace("true", "1").Replace("false", "0");
 
-                                Client cli = new Client();
-                                clientList.TryGetValue(k.Value.Name, out cli);
+                                clientList.TryGetValue(k.Value.Name, out Client cli);
                                 Clients.Client(cli.ID).UnicastTextMessage(client.Name, laneMontoringMessage, notifyType);
                             }
 
@@ -349,8 +337,7 @@ namespace RalleLor.TMS.CRIMS.Service.Hubs
                             {
                                 string[] laneMontorData = eventData.Split('/');
                                laneanprMessage = (laneMontorData[0] + "/" + laneMontorData[31]).Replace("true", "1").Replace("false", "0");
-                                Client cli = new Client();
-                                clientList.TryGetValue(k.Value.Name, out cli);
+                                clientList.TryGetValue(k.Value.Name, out Client cli);
                                 Clients.Client(cli.ID).UnicastTextMessage(client.Name, laneanprMessage, notifyType);
                             }
 
@@ -366,8 +353,7 @@ namespace RalleLor.TMS.CRIMS.Service.Hubs
                                 List<KeyValuePair<string, Client>> toCrim = clientList.ToList().Where(c => c.Value.Type == ApplicationConst.ClientType.Pos).ToList();
                                 foreach (KeyValuePair<string, Client> k in toCrim)
                                 {
-                                    Client crim = new Client();
-                                    clientList.TryGetValue(k.Value.Name, out crim);
+                                    clientList.TryGetValue(k.Value.Name, out Client crim);
                                     Clients.Client(crim.ID).UnicastTextMessage(client.Name, eventData, notifyType);
                                 }
 
@@ -387,8 +373,7 @@ namespace RalleLor.TMS.CRIMS.Service.Hubs
                             List<KeyValuePair<string, Client>> toCrimAgencyRequestData = clientList.ToList().Where(c => c.Value.Type == ApplicationConst.ClientType.Pos).ToList();
                             foreach (KeyValuePair<string, Client> k in toCrimAgencyRequestData)
                             {
-                                Client crim = new Client();
-                                clientList.TryGetValue(k.Value.Name, out crim);
+                                clientList.TryGetValue(k.Value.Name, out Client crim);
                                 Clients.Client(crim.ID).UnicastTextMessage(client.Name, eventData, notifyType);
                             }
                             break;
@@ -396,9 +381,8 @@ namespace RalleLor.TMS.CRIMS.Service.Hubs
                         //Lane data
                         case ApplicationConst.NotificationType.Emit_To_Lane:
 
-                            Client laneResponseClient = new Client();
                             string destLane = eventData.Split('/')[1];
-                            clientList.TryGetValue("lane-" + destLane, out laneResponseClient);
+                            clientList.TryGetValue("lane-" + destLane, out Client laneResponseClient);
                             if (laneResponseClient != null)
                             {
                                 Clients.Client(laneResponseClient.ID).UnicastTextMessage(client.Name, eventData, notifyType);
@@ -411,8 +395,7 @@ namespace RalleLor.TMS.CRIMS.Service.Hubs
                         //Hardware status
                         case ApplicationConst.NotificationType.CrimsStatus:
                             //It's required to receive message from pos to crims
-                            Client laneClient = new Client();
-                            clientList.TryGetValue(recepient, out laneClient);
+                            clientList.TryGetValue(recepient, out Client laneClient);
                             Clients.Client(laneClient.ID).UnicastTextMessage(client.Name, eventData, notifyType);
 
                             break;
@@ -493,8 +476,7 @@ namespace RalleLor.TMS.CRIMS.Service.Hubs
             List<KeyValuePair<string, Client>> clients = clientList.ToList().Where(c => c.Value.Type == ApplicationConst.ClientType.Pos && c.Value.Name.Split("/")[0] == ApplicationConst.CrimsGuestUserPlaceholder).ToList();
             foreach (KeyValuePair<string, Client> k in clients)
             {
-                Client crims = new Client();
-                clientList.TryGetValue(k.Value.Name, out crims);
+                clientList.TryGetValue(k.Value.Name, out Client crims);
                 //Notify crims app
                 Clients.Client(crims.ID).CheckCrimsHostUser(CrimsRes);
             }
@@ -506,8 +488,7 @@ namespace RalleLor.TMS.CRIMS.Service.Hubs
             List<KeyValuePair<string, Client>> clients = clientList.ToList().Where(c => c.Value.Type == ApplicationConst.ClientType.Pos && c.Value.Name.Split("/")[0] == ApplicationConst.CrimsGuestUserPlaceholder).ToList();
             foreach (KeyValuePair<string, Client> k in clients)
             {
-                Client crims = new Client();
-                clientList.TryGetValue(k.Value.Name, out crims);
+                clientList.TryGetValue(k.Value.Name, out Client crims);
                 //Notify crims app
                 Clients.Client(crims.ID).UpdateGuestUserRequest(LaneNo);
             }
@@ -519,8 +500,7 @@ namespace RalleLor.TMS.CRIMS.Service.Hubs
             List<KeyValuePair<string, Client>> clients = clientList.ToList().Where(c => c.Value.Type == ApplicationConst.ClientType.Pos && c.Value.Name.Split("/")[0] == ApplicationConst.CrimsGuestUserPlaceholder).ToList();
             foreach (KeyValuePair<string, Client> k in clients)
             {
-                Client crims = new Client();
-                clientList.TryGetValue(k.Value.Name, out crims);
+                clientList.TryGetValue(k.Value.Name, out Client crims);
                 Clients.Client(crims.ID).CrimsReconnect(connectionId);
             }
         }
@@ -532,8 +512,7 @@ namespace RalleLor.TMS.CRIMS.Service.Hubs
             List<KeyValuePair<string, Client>> clients = clientList.ToList().Where(c => c.Value.Type == ApplicationConst.ClientType.Pos).ToList();
             foreach (KeyValuePair<string, Client> k in clients)
             {
-                Client crims = new Client();
-                clientList.TryGetValue(k.Value.Name, out crims);
+                clientList.TryGetValue(k.Value.Name, out Client crims);
                 if (crims.Name.Split("/")[0] == ApplicationConst.CrimsUserPlaceholder)
                 {
                     HostAvailable = true;

@@ -21,7 +21,7 @@ namespace RalleLor.TMS.CRIMS.Service.Helper
 
         public static DataSet ExecuteSp(string spName, List<Parameter> spParam = null)
         {
-            var dt = new DataSet();
+            var ds = new DataSet();
 
             try
             {
@@ -69,7 +69,7 @@ namespace RalleLor.TMS.CRIMS.Service.Helper
 
                         using (MySqlDataAdapter da = new MySqlDataAdapter(cmd))
                         {
-                            da.Fill(dt);
+                            da.Fill(ds);
                         }
                     }
                 }
@@ -78,7 +78,7 @@ namespace RalleLor.TMS.CRIMS.Service.Helper
             {
                 RalleLor.TMS.CRIMS.Service.Helper.Common.WriteErrorLog("ExecuteSp", "ExecuteSp. Error=" + ex.ToString(), false, "1");
             }
-            return dt;
+            return ds;
         }
 
         #endregion

@@ -142,7 +142,7 @@ namespace RalleLor.TMS.CRIMS.Service.Helper
         #region SP CALLING
         public static DataSet ExecuteSp(string spName, List<Helper.Parameter> spParam = null)
         {
-            var dt = new DataSet();
+            var ds = new DataSet();
 
             try
             {
@@ -190,7 +190,7 @@ namespace RalleLor.TMS.CRIMS.Service.Helper
 
                         using (MySqlDataAdapter da = new MySqlDataAdapter(cmd))
                         {
-                            da.Fill(dt);
+                            da.Fill(ds);
                         }
                     }
                 }
@@ -199,7 +199,7 @@ namespace RalleLor.TMS.CRIMS.Service.Helper
             {
                 RalleLor.TMS.CRIMS.Service.Helper.Common.WriteErrorLog("ExecuteSp", "ExecuteSp. Error=" + ex.ToString(), false, "1");
             }
-            return dt;
+            return ds;
         }
 
         #endregion

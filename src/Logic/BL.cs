@@ -29,18 +29,18 @@ namespace RalleLor.TMS.CRIMS.Service.Logic
 
         public static DataSet GetDataTableByProcedure(Dictionary<string, string> prams, string ProcedureName, int type = 0)
         {
-            DataSet dt = new DataSet();
+            DataSet ds = new DataSet();
 
             try
             {
                 switch (ConfigHelper.Config.ServerDbType)
                 {
                     case ConfigHelper.DbConnectionType.SqlServer:
-                        dt = SqlHelperDAL.GetDataTableByProcedure(prams, ProcedureName, type);
+                        ds = SqlHelperDAL.GetDataTableByProcedure(prams, ProcedureName, type);
                         break;
 
                     case ConfigHelper.DbConnectionType.MySql:
-                        dt = MySqlHelperDAL.GetDataTableByProcedure(prams, ProcedureName, type);
+                        ds = MySqlHelperDAL.GetDataTableByProcedure(prams, ProcedureName, type);
                         break;
                 }
             }
@@ -48,7 +48,7 @@ namespace RalleLor.TMS.CRIMS.Service.Logic
             {
             }
 
-            return dt;
+            return ds;
         }
 
         public static int ExecuteProcedure(Dictionary<string, string> prams, string ProcedureName, int type = 0)

@@ -138,7 +138,7 @@ namespace RalleLor.TMS.CRIMS.Service.Hubs
             if (!clientList.ContainsKey(client))
             {
 
-                List<Client> testList = new List<Client>(clientList.Values.Where(x => x.Type == ApplicationConst.ClientType.Pos));
+                List<Client> posClients = new List<Client>(clientList.Values.Where(x => x.Type == ApplicationConst.ClientType.Pos));
 
                 Client newClient = new Client() { Name = client, ID = Context.ConnectionId, Type = clientType };
                 bool add = clientList.TryAdd(client, newClient);
@@ -170,7 +170,7 @@ namespace RalleLor.TMS.CRIMS.Service.Hubs
                 }
 
                 Common.WriteLog("++ " + client + " registered [" + clientList.Count + "]");
-                return testList;
+                return posClients;
             }
             Common.WriteLog("++ " + client + " already registered");
 
@@ -268,7 +268,7 @@ namespace RalleLor.TMS.CRIMS.Service.Hubs
             }
         }
 
-        private void NotifyCRIMSStatusToLanes(string isUp)
+        private void NotifyCRIMSStatusToLanes(string crimsStatus)
         {
             List<KeyValuePair<string, Client>> clientsToNotify = clientList.Where(c => c.Value.Type != ApplicationConst.ClientType.Pos).ToList();
             foreach (KeyValuePair<string, Client> k in clientsToNotify)
@@ -278,10 +278,10 @@ namespace RalleLor.TMS.CRIMS.Service.Hubs
 
                     clientList.TryGetValue(k.Value.Name, out Client client);
                     //Notify crims app
-                    Clients.Client(client.ID).UnicastTextMessage(ApplicationConst.CrimsUserPlaceholder, isUp
+                    Clients.Client(client.ID).UnicastTextMessage(ApplicationConst.CrimsUserPlaceholder, crimsStatus
                         , ApplicationConst.NotificationType.CrimsStatus);
 
-                    Common.WriteLog("== Resent crims status " + (isUp.Split('/')[0] != "0" ? "running" : "down") + " to " + k.Value.Name);
+                    Common.WriteLog("== Resent crims status " + (crimsStatus.Split('/')[0] != "0" ? "running" : "down") + " to " + k.Value.Name);
                 }
                 catch { }
             }
@@ -320,9 +320,9 @@ namespace RalleLor.TMS.CRIMS.Service.Hubs
                                 AddToDowntimeQueue(eventData);
                             }
 
-                            List<KeyValuePair<string, Client>> toCrims;
-                            toCrims = clientList.ToList().Where(c => c.Value.Type == ApplicationConst.ClientType.LaneMonitoring).ToList();
-                            foreach (KeyValuePair<string, Client> k in toCrims)
+                            List<KeyValuePair<string, Client>> toLaneMonitoring;
+                            toLaneMonitoring = clientList.ToList().Where(c => c.Value.Type == ApplicationConst.ClientType.LaneMonitoring).ToList();
+                            foreach (KeyValuePair<string, Client> k in toLaneMonitoring)
                             {
                                 string[] laneMontorData = eventData.Split('/');
                                laneMontoringMessage = (laneMontorData[0] + "/" + laneMontorData[31] + "/" + laneMontorData[14] + "/" + laneMontorData[64]).Replace("true", "1").Replace("false", "0");
@@ -331,9 +331,9 @@ namespace RalleLor.TMS.CRIMS.Service.Hubs
                                 Clients.Client(cli.ID).UnicastTextMessage(client.Name, laneMontoringMessage, notifyType);
                             }
 
-                            List<KeyValuePair<string, Client>> toCrimsANPR;
-                            toCrimsANPR = clientList.ToList().Where(c => c.Value.Type == ApplicationConst.ClientType.AnprMonitoring).ToList();
-                            foreach (KeyValuePair<string, Client> k in toCrimsANPR)
+                            List<KeyValuePair<string, Client>> toAnprMonitoring;
+                            toAnprMonitoring = clientList.ToList().Where(c => c.Value.Type == ApplicationConst.ClientType.AnprMonitoring).ToList();
+                            foreach (KeyValuePair<string, Client> k in toAnprMonitoring)
                             {
                                 string[] laneMontorData = eventData.Split('/');
                                laneanprMessage = (laneMontorData[0] + "/" + laneMontorData[31]).Replace("true", "1").Replace("false", "0");

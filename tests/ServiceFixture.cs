@@ -95,7 +95,7 @@ namespace RalleLor.TMS.CRIMS.Service.Tests
             return peer;
         }
 
-        public Task<List<Client>> Login(string name, int clientType = 0) =>
+        public Task<List<Client>> Login(string name, int clientType = (int)ClientType.Lane) =>
             Connection.InvokeAsync<List<Client>>("Login", name, clientType);
 
         // Waits for a message that starts with the text, and takes it

@@ -117,7 +117,7 @@ namespace RalleLor.TMS.CRIMS.Service.Hubs
         /// <param name="client">user name</param>
         /// <returns>list of connected users</returns>
 
-        public List<Client> Login(string client, int clientType = 0)
+        public List<Client> Login(string client, int clientType = (int)ClientType.Lane)
         {
 
             if (client == null)

@@ -315,7 +315,7 @@ namespace RalleLor.TMS.CRIMS.Service.Hubs
                                 Clients.Client(crims.ID).UnicastTextMessage(client.Name, eventData, notifyType);
                             }
 
-                            if (notifyType.Equals(ApplicationConst.NotificationType.LaneMontitoring) && ActivateDowntimeMonitor)
+                            if (ActivateDowntimeMonitor)
                             {
                                 AddToDowntimeQueue(eventData);
                             }
